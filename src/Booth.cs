@@ -221,7 +221,7 @@ namespace ExpressTrainToHell
             return m;
         }
 
-        private static GameObject Part(Transform parent, string name, string mesh, Material mat, int layer)
+        internal static GameObject Part(Transform parent, string name, string mesh, Material mat, int layer)
         {
             var go = new GameObject(name) { layer = layer };
             go.transform.SetParent(parent, false);

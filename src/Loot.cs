@@ -231,7 +231,7 @@ internal static partial class Loot
 
     // Mass, durability and sound presets, looked up by the game's own asset names. A null
     // argument leaves that preset as it is.
-    internal static void Feel(GameObject go, string mass, string durability, string sound)
+    internal static void Feel(GameObject go, string mass, string durability, string sound = null)
     {
         PresetContext context;
         context.Target = go;
@@ -279,7 +279,7 @@ internal static partial class Loot
 
     // Registers with REPOLib: as loot that turns up in levels, or as a network prefab that
     // is only ever spawned.
-    internal static PrefabRef Register(GameObject loot, bool inLevels)
+    internal static PrefabRef Register(GameObject loot, bool inLevels = false)
     {
         var r = inLevels
             ? Valuables.RegisterValuable(loot)

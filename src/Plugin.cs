@@ -76,5 +76,10 @@ public class Plugin : BaseUnityPlugin
         // A failed build is only logged, and the patches already applied stay active.
         try { Booth.BuildAndRegister(); }
         catch (System.Exception e) { Log.LogError("Could not add the ticket booth: " + e); }
+
+        // Places a booth by hand, from chat; it says itself when there is no booth to place.
+        Commands.RegisterCommand(new DebugCommandHandler.ChatCommand("ticketbooth",
+            "Places the ticket booth on a bare wall near you.",
+            (isDebugConsole, args) => Tell.Local(Booth.SpawnForTest()), suggest: null, debugOnly: true));
     }
 }
