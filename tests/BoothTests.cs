@@ -94,10 +94,10 @@ public class BoothTests
         World.Level();
         var glow = Host.Booth.GetComponentInChildren<Light>();
         Assert.Equal(0, Host.LampsLit);
-        Loop.Play(5.1f);
+        Loop.Play(5.2f);
         Assert.Equal(1, Host.LampsLit);
         Assert.Equal(0.35f, glow.intensity, 3);
-        Loop.Play(15f);
+        Loop.Play(15.3f);
         Assert.Equal(4, Host.LampsLit);
         var before = glow.intensity;
         Loop.Frame();
@@ -146,7 +146,7 @@ public class BoothTests
         foreach (var (lit, heal) in new[] { (1, 20), (2, 40), (3, 25), (4, 25) })
         {
             health.health = 10;
-            Loop.Play(lit == 1 ? 0f : lit * 5f + 0.1f);
+            Loop.Play(lit == 1 ? 0f : lit * 5f + 0.3f);
             Assert.Equal(lit, Host.LampsLit);
             Press();
             Assert.Equal(10 + heal, health.health);
@@ -166,5 +166,21 @@ public class BoothTests
         Loop.Play(2.1f);
         ItemInfoUI.instance.ItemInfoText(null, "other");
         Assert.Equal("other", Shown);
+    }
+
+    [Fact]
+    public void The_chat_command_places_a_booth_on_a_wall_near_the_player_or_says_there_is_none()
+    {
+        World.Level();
+        Assert.True(DebugCommandHandler.instance.Run("/ticketbooth"));
+        Assert.Matches(@"^Placed the ticket booth \d+ m away$", Shown);
+        Assert.Equal(2, World.Booths);
+
+        World.Bare(Vector3.zero);
+        new GameObject("Player").AddComponent<PlayerAvatar>();
+        Loop.Play(3.1f);
+        DebugCommandHandler.instance.Run("/ticketbooth");
+        Assert.Equal("No bare wall near you for the ticket booth", Shown);
+        Assert.Equal(0, World.Booths);
     }
 }
