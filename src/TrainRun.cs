@@ -86,7 +86,7 @@ internal class Train : MonoBehaviour
 
     private void Update()
     {
-        if (wait > 0f)
+        if (pieces.Count == 0)
         {
             if ((wait -= Time.deltaTime) <= 0f) Arrive();
             return;

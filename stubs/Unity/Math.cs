@@ -10,7 +10,6 @@ namespace UnityEngine
         public Vector2(float x, float y) { this.x = x; this.y = y; }
         public static Vector2 zero => new(0f, 0f);
         public static Vector2 one => new(1f, 1f);
-        public static Vector2 operator /(Vector2 a, float d) => new(a.x / d, a.y / d);
     }
 
     public struct Vector3
@@ -24,7 +23,6 @@ namespace UnityEngine
         public static Vector3 up => new(0f, 1f, 0f);
         public static Vector3 down => new(0f, -1f, 0f);
         public static Vector3 forward => new(0f, 0f, 1f);
-        public static Vector3 back => new(0f, 0f, -1f);
         public static Vector3 right => new(1f, 0f, 0f);
 
         public float sqrMagnitude => x * x + y * y + z * z;
@@ -145,7 +143,6 @@ namespace UnityEngine
         public static Color white => new(1f, 1f, 1f);
         public static Color black => new(0f, 0f, 0f);
         public static Color operator *(Color c, float d) => new(c.r * d, c.g * d, c.b * d, c.a * d);
-        public override string ToString() => $"RGBA({r:0.000}, {g:0.000}, {b:0.000}, {a:0.000})";
     }
 
     public struct Color32
@@ -175,7 +172,6 @@ namespace UnityEngine
         public Vector3 min => center - extents;
         public Vector3 max => center + extents;
         public void Expand(Vector3 amount) => extents += amount * 0.5f;
-        public bool Contains(Vector3 p) => p.x >= min.x && p.x <= max.x && p.y >= min.y && p.y <= max.y && p.z >= min.z && p.z <= max.z;
 
         // The distance along the ray to where it enters the box, or 0 from inside it.
         public bool IntersectRay(Ray ray, out float distance)
