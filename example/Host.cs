@@ -1,6 +1,5 @@
 // The host's part, done as the game and its mod loader would: the plug-in loaded, one small level
 // built from the stand-ins, and the player moved about in it.
-using System.IO;
 using System.Linq;
 using UnityEngine;
 
@@ -135,6 +134,13 @@ public static class Host
     }
 
     // How many of the booth's lamps glow.
-    public static int LampsLit => Booth ? Enumerable.Range(1, 4).Count(i =>
-        Booth.transform.Find("Booth Model/Lamp " + i).GetComponent<MeshRenderer>().sharedMaterial.GetColor("_EmissionColor").r > 0f) : 0;
+    public static int LampsLit
+    {
+        get
+        {
+            var booth = Booth;
+            return booth ? Enumerable.Range(1, 4).Count(i =>
+                booth.transform.Find("Booth Model/Lamp " + i).GetComponent<MeshRenderer>().sharedMaterial.GetColor("_EmissionColor").r > 0f) : 0;
+        }
+    }
 }

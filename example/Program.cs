@@ -14,14 +14,15 @@ Loop.Frame();
 string line;
 while ((line = Console.ReadLine()) != null)
 {
-    var words = line.Trim().Split(' ', 2);
+    line = line.Trim();
+    var words = line.Split(' ', 2);
     if (words[0] == "") continue;
-    Console.WriteLine("> " + line.Trim());
+    Console.WriteLine("> " + line);
     if (words[0] == "wait" && words.Length > 1 && float.TryParse(words[1], NumberStyles.Float, CultureInfo.InvariantCulture, out var seconds)) Loop.Play(seconds);
     else if (words[0] == "look" && Host.Booth) Host.FaceBooth();
     else if (words[0] == "look") Console.WriteLine("There is no booth in this level.");
     else if (words[0] == "use") SemiFunc.Press(InputKey.Interact);
-    else if (words[0].StartsWith("/")) { if (!DebugCommandHandler.instance.Run(line.Trim())) Console.WriteLine("No such command."); }
+    else if (words[0].StartsWith("/")) { if (!DebugCommandHandler.instance.Run(line)) Console.WriteLine("No such command."); }
     else Console.WriteLine("Say: wait SECONDS, look, use or /NAME ARGS.");
     Loop.Play(0.2f);
 }
@@ -34,7 +35,8 @@ class Watcher : MonoBehaviour
 
     void Update()
     {
-        if (Host.LampsLit != lamps) Console.WriteLine("[booth] lamps lit: " + (lamps = Host.LampsLit));
+        var lit = Host.LampsLit;
+        if (lit != lamps) Console.WriteLine("[booth] lamps lit: " + (lamps = lit));
         if (Host.Player.playerHealth.health != health)
             Console.WriteLine("[player] health " + (health = Host.Player.playerHealth.health) + (Host.Player.isDisabled ? ", dead" : ""));
         if (!mapped && Map.Instance.transform.childCount > 0) { mapped = true; Console.WriteLine("[map] the booth is on the map"); }
