@@ -293,8 +293,10 @@ internal static class Track
     {
         var o = from + Vector3.up * 1.2f;
         float reach = 25f;
-        if (Physics.Raycast(o, dir, out var hit, reach, ~0, QueryTriggerInteraction.Ignore) && Booth.Solid(hit.collider))
-            reach = hit.distance;
+        // Players and items are passed through: the wall behind them ends the run.
+        foreach (var hit in Physics.RaycastAll(o, dir, reach, ~0, QueryTriggerInteraction.Ignore))
+            if (Booth.Solid(hit.collider) && hit.distance < reach)
+                reach = hit.distance;
         return from + dir * reach;
     }
 }
