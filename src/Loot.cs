@@ -11,7 +11,7 @@ internal static partial class Loot
     // Frames a prefab's icon: the "SemiIcon Maker" rig is moved (and, with `pitch` in degrees,
     // tilted) so that every corner of the bounds fits the icon camera's view, centred, with
     // `margin` to spare.
-    internal static void FrameIcon(UnityEngine.GameObject root, UnityEngine.Bounds local, float pitch = 0f, float margin = 1.15f)
+    internal static void FrameIcon(GameObject root, Bounds local, float pitch = 0f, float margin = 1.15f)
     {
         // A prefab without the rig is left untouched.
         var maker = root.transform.Find("SemiIcon Maker");
@@ -154,16 +154,16 @@ internal static partial class Loot
         if (box.gameObject == go)
         {
             // A box on the root itself is replaced by one on a child of its own.
-            var fag = new GameObject("Valuable Box Collider");
+            var child = new GameObject("Valuable Box Collider");
             // The layer and tag are copied so the child collides and is tagged like the root.
-            fag.layer = go.layer; fag.tag = go.tag;
-            fag.transform.SetParent(go.transform, false);
+            child.layer = go.layer; child.tag = go.tag;
+            child.transform.SetParent(go.transform, false);
 
-            var flag = fag.AddComponent<BoxCollider>();
-            flag.sharedMaterial = box.sharedMaterial;
+            var childBox = child.AddComponent<BoxCollider>();
+            childBox.sharedMaterial = box.sharedMaterial;
 
             box.enabled = false;
-            box = flag;
+            box = childBox;
         }
         else
             box.transform.SetParent(go.transform, false);
@@ -233,9 +233,7 @@ internal static partial class Loot
     // argument leaves that preset as it is.
     internal static void Feel(GameObject go, string mass, string durability, string sound = null)
     {
-        PresetContext context;
-        context.Target = go;
-        var v = context.Target.GetComponent<ValuableObject>();
+        var v = go.GetComponent<ValuableObject>();
         // Without a ValuableObject nothing happens, and the preset table is not built either.
         if (!v) return;
 
@@ -254,28 +252,23 @@ internal static partial class Loot
 
         if (mass != null)
         {
-            var p2 = FindPreset<PhysAttribute>("PhysAttribute " + mass, ref context);
+            var preset = FindPreset<PhysAttribute>("PhysAttribute " + mass, go);
             // When no preset is found, the existing one is kept.
-            if (p2) v.physAttributePreset = p2;
+            if (preset) v.physAttributePreset = preset;
         }
         if (durability != null)
         {
-            var d2 = FindPreset<Durability>("Durability " + durability, ref context);
-            if (d2) v.durabilityPreset = d2;
+            var preset = FindPreset<Durability>("Durability " + durability, go);
+            if (preset) v.durabilityPreset = preset;
         }
         if (sound != null)
         {
-            var s2 = FindPreset<PhysAudio>("PhysAudio " + sound, ref context);
-            if (s2) v.audioPreset = s2;
+            var preset = FindPreset<PhysAudio>("PhysAudio " + sound, go);
+            if (preset) v.audioPreset = preset;
         }
     }
 
     static Dictionary<string, UnityEngine.Object> presets;
-
-    private struct PresetContext
-    {
-        public GameObject Target;
-    }
 
     // Registers with REPOLib: as loot that turns up in levels, or as a network prefab that
     // is only ever spawned.
