@@ -24,7 +24,7 @@ namespace ExpressTrainToHell
         private const string SellSound = "train_sell";
 
         // Where the four lamps sit along the front, in model units.
-        private const float LZ = 0.731f;
+        private const float LY = 0.731f;
         /// <summary>
         /// X positions of lamps 1 to 4 in order. Lamp i is lit while i &lt; lamps, so LX[0] lights
         /// first.
@@ -41,7 +41,7 @@ namespace ExpressTrainToHell
         /// space: BH * S = 2.75 tall.
         /// </summary>
         private const float BW = 1.88f, BD = 0.85f, BH = 2.5f;
-        private const float WX = -0.0086f, WZ = 1.3932f;   // centre of the booth's opening, in model units
+        private const float WX = -0.0086f, WY = 1.3932f;   // centre of the booth's opening, in model units
         private const float S = 1.1f;                       // the model's scale
         private const float WW = 0.9f, WH = 0.79f;
 
@@ -52,7 +52,7 @@ namespace ExpressTrainToHell
         private Material[] lampMats = new Material[4];
         private PhysGrabObject grab;
         private PhotonView view;
-        private Collider[] mine;
+        private Collider[] ownColliders;
         private Vector3 anchor;
         private Quaternion anchorRot;
 
@@ -127,7 +127,7 @@ namespace ExpressTrainToHell
             dark.name = "Window Dark";
             dark.layer = go.layer;
             dark.transform.SetParent(root.transform, false);
-            dark.transform.localPosition = new Vector3(WX, WZ, 0.41f);
+            dark.transform.localPosition = new Vector3(WX, WY, 0.41f);
             dark.transform.localRotation = Quaternion.Euler(0f, 180f, 0f);  // facing out, toward the customer
             dark.transform.localScale = new Vector3(WW, WH, 1f);
             var darkShader = Shader.Find("UI/Default") ?? Shader.Find("Sprites/Default")
@@ -142,10 +142,10 @@ namespace ExpressTrainToHell
             const float lipX = 0.4f, lipY = 0.345f, lipZ = 0.61f;
             foreach (var (pos, sca) in new[]
             {
-                (new Vector3(WX, WZ + lipY, lipZ), new Vector3(lipX * 2f, 0.01f, 0.4f)),
-                (new Vector3(WX, WZ - lipY, lipZ), new Vector3(lipX * 2f, 0.01f, 0.4f)),
-                (new Vector3(WX - lipX, WZ, lipZ), new Vector3(0.01f, lipY * 2f, 0.4f)),
-                (new Vector3(WX + lipX, WZ, lipZ), new Vector3(0.01f, lipY * 2f, 0.4f)),
+                (new Vector3(WX, WY + lipY, lipZ), new Vector3(lipX * 2f, 0.01f, 0.4f)),
+                (new Vector3(WX, WY - lipY, lipZ), new Vector3(lipX * 2f, 0.01f, 0.4f)),
+                (new Vector3(WX - lipX, WY, lipZ), new Vector3(0.01f, lipY * 2f, 0.4f)),
+                (new Vector3(WX + lipX, WY, lipZ), new Vector3(0.01f, lipY * 2f, 0.4f)),
             })
             {
                 var side = GameObject.CreatePrimitive(PrimitiveType.Cube);
@@ -172,7 +172,7 @@ namespace ExpressTrainToHell
                 bar.name = "Bar";
                 bar.layer = go.layer;
                 bar.transform.SetParent(root.transform, false);
-                bar.transform.localPosition = new Vector3(WX + x, WZ, 0.78f);
+                bar.transform.localPosition = new Vector3(WX + x, WY, 0.78f);
                 bar.transform.localScale = new Vector3(0.045f, 0.425f, 0.045f);
                 bar.GetComponent<MeshRenderer>().sharedMaterial = barMat;
             }
@@ -184,13 +184,13 @@ namespace ExpressTrainToHell
                 // Glowing makes a new material per lamp, with emission at zero, so all four start
                 // dark.
                 Part(root.transform, "Lamp " + n, LampMesh, Glowing("Lamp", LampLit, 0f), go.layer)
-                    .transform.localPosition = new Vector3(LX[i], LZ, 0.82f);
+                    .transform.localPosition = new Vector3(LX[i], LY, 0.82f);
             }
             var light = new GameObject("Lamp Glow").AddComponent<Light>();
             light.transform.SetParent(go.transform, false);
-            // The same height as LZ, scaled by S, because the light sits on go and not under the
+            // The same height as LY, scaled by S, because the light sits on go and not under the
             // scaled root.
-            light.transform.localPosition = new Vector3(0f, 0.731f * S, 1.435f);
+            light.transform.localPosition = new Vector3(0f, LY * S, 1.435f);
             light.type = LightType.Point;
             light.color = LampLit;
             light.range = 4f;
@@ -516,7 +516,7 @@ namespace ExpressTrainToHell
             view = GetComponent<PhotonView>();
             // Includes inactive children. AtWindow accepts a look only when the crosshair hits one
             // of these.
-            mine = GetComponentsInChildren<Collider>(true);
+            ownColliders = GetComponentsInChildren<Collider>(true);
             // The spawn pose. The host snaps the booth back to it every frame.
             anchor = transform.position;
             anchorRot = transform.rotation;
@@ -721,14 +721,14 @@ namespace ExpressTrainToHell
             if (!me || me.isDisabled || !cam) return;
 
             // The opening's centre, on the booth's front face.
-            var target = transform.TransformPoint(new Vector3(WX, WZ, BD) * S);
+            var target = transform.TransformPoint(new Vector3(WX, WY, BD) * S);
             var from = cam.position;
             var ray = target - from;
             // Only counts within 14 units and while on screen.
             if (ray.magnitude > 14f || !SemiFunc.OnScreen(target, 0f, 0f)) return;
             // Any obstruction that isn't part of the booth or the local player blocks the sight.
             foreach (var h in Physics.RaycastAll(from, ray, ray.magnitude,
-                                                 (int)SemiFunc.LayerMaskGetVisionObstruct(), QueryTriggerInteraction.Ignore))
+                                                 SemiFunc.LayerMaskGetVisionObstruct(), QueryTriggerInteraction.Ignore))
                 if (!h.transform.IsChildOf(transform) && !h.transform.IsChildOf(me.transform)) return;
 
             reportedSeen = true;
@@ -763,7 +763,7 @@ namespace ExpressTrainToHell
 
             // The crosshair must hit one of the booth's own colliders within 2.6 units.
             if (!Physics.Raycast(cam.position, cam.forward, out var ray, 2.6f, -1, QueryTriggerInteraction.Ignore)
-                || Array.IndexOf(mine, ray.collider) < 0)
+                || Array.IndexOf(ownColliders, ray.collider) < 0)
             {
                 if (pressed && near)
                     Why(ray.collider ? "looking at " + ray.collider.name + " (layer "
@@ -802,7 +802,6 @@ namespace ExpressTrainToHell
             var me = PlayerAvatar.instance;
             if (!me || me.isDisabled || !me.playerHealth || !me.photonView) return;
 
-            // This local bool hides the collider field of the same name inside this method.
             bool mine = me.photonView.ViewID == playerViewID;
             int amount = 0;
             // 1 lamp heals only the buyer by Heal1, and 2 lamps by Heal2. 3 lamps heal the buyer
