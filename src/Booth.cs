@@ -335,17 +335,17 @@ namespace ExpressTrainToHell
 
         // Not a wall spot this time: a bare floor patch with nothing over it.
         private static bool OpenSpot(Vector3 from, Vector3 dir, out Vector3 at, out Quaternion facing)
-         {
-             at = default; facing = default;
-             // The heading is flattened so the spot tests run level.
-             dir.y = 0f; dir.Normalize();
+        {
+            at = default; facing = default;
+            // The heading is flattened so the spot tests run level.
+            dir.y = 0f; dir.Normalize();
 
-             // The floor must be hit within 3 units below, must be level geometry, and must slope
-             // no more than about 26° (normal.y ≥ 0.9).
-             if (!Physics.Raycast(from + Vector3.up * 0.5f, Vector3.down, out var floor, 3f, -1, QueryTriggerInteraction.Ignore)
+            // The floor must be hit within 3 units below, must be level geometry, and must slope
+            // no more than about 26° (normal.y ≥ 0.9).
+            if (!Physics.Raycast(from + Vector3.up * 0.5f, Vector3.down, out var floor, 3f, -1, QueryTriggerInteraction.Ignore)
                 || !Solid(floor.collider) || floor.normal.y < 0.9f) return false;
 
-             // The spot's own floor, level with the first.
+            // The spot's own floor, level with the first.
             var spot = floor.point - dir * 0.6f;
             // The spot is 0.6 back from the point along dir. Its floor must lie within 0.15 of the
             // first hit.
@@ -393,15 +393,15 @@ namespace ExpressTrainToHell
             // The ground under the search start. If none is found within 3 units, the start's own
             // height stands in. The floor at the wall must lie within 0.2 of it.
             float standY;
-             if (Physics.Raycast(from + Vector3.up * 0.5f, Vector3.down, out var feet, 3f,
-                                 -1, QueryTriggerInteraction.Ignore))
+            if (Physics.Raycast(from + Vector3.up * 0.5f, Vector3.down, out var feet, 3f,
+                                -1, QueryTriggerInteraction.Ignore))
             {
                 standY = feet.point.y;
-             }
+            }
             else
-             {
+            {
                 standY = from.y;
-             }
+            }
             if (Mathf.Abs(floor.point.y - standY) > 0.2f) return false;
 
             // The wall must be flat behind the whole booth: three rays across, four up.
@@ -422,7 +422,9 @@ namespace ExpressTrainToHell
                 }
 
             // And nothing already standing there for it to sink into.
-            foreach (var c in Physics.OverlapBox(topPoint + normal * S + Vector3.up * 1.5f,                                                 new Vector3(1.2f, 1.45f, 1.05f), Quaternion.LookRotation(normal),                                                 -1, QueryTriggerInteraction.Ignore))
+            foreach (var c in Physics.OverlapBox(topPoint + normal * S + Vector3.up * 1.5f,
+                                                 new Vector3(1.2f, 1.45f, 1.05f), Quaternion.LookRotation(normal),
+                                                 -1, QueryTriggerInteraction.Ignore))
             {
                 // The box starts 0.05 out from the wall and 0.05 above the floor, so neither
                 // counts. Anything else found rejects the spot.
@@ -450,21 +452,21 @@ namespace ExpressTrainToHell
             if (dir.sqrMagnitude < 0.0001f) dir = me.transform.forward;
             dir.Normalize();
 
-             var starts = new List<Vector3> { me.transform.position };
-             // Nearby level points as further starting spots, closest ones first.
-             var points = LevelGenerator.Instance ? LevelGenerator.Instance.LevelPathPoints : null;
-             if (points != null)
-             {
-                 var near = new List<LevelPoint>();
-                 foreach (var p in points)
-                     if (p && (p.transform.position - me.transform.position).sqrMagnitude < 15f * 15f) near.Add(p);
-                 near.Sort((a, b) => (a.transform.position - me.transform.position).sqrMagnitude
-                             .CompareTo((b.transform.position - me.transform.position).sqrMagnitude));
-                 foreach (var p in near) starts.Add(p.transform.position);
-             }
+            var starts = new List<Vector3> { me.transform.position };
+            // Nearby level points as further starting spots, closest ones first.
+            var points = LevelGenerator.Instance ? LevelGenerator.Instance.LevelPathPoints : null;
+            if (points != null)
+            {
+                var near = new List<LevelPoint>();
+                foreach (var p in points)
+                    if (p && (p.transform.position - me.transform.position).sqrMagnitude < 15f * 15f) near.Add(p);
+                near.Sort((a, b) => (a.transform.position - me.transform.position).sqrMagnitude
+                            .CompareTo((b.transform.position - me.transform.position).sqrMagnitude));
+                foreach (var p in near) starts.Add(p.transform.position);
+            }
 
-             foreach (var start in starts)
-             for (int i = 0; i < 16; i++)
+            foreach (var start in starts)
+                for (int i = 0; i < 16; i++)
                 {
                     // Fan out: straight ahead first, then left and right by 22.5° a step.
                     float a = (i % 2 == 0 ? 1 : -1) * ((i + 1) / 2) * 22.5f;
@@ -548,9 +550,9 @@ namespace ExpressTrainToHell
             // A set mapCustomEntity means the marker is already added. Adding also waits for the
             // map and a generated level.
             if (!found || !marker || marker.mapCustomEntity
-             || !Map.Instance || !LevelGenerator.Instance || !LevelGenerator.Instance.Generated) return;
+                || !Map.Instance || !LevelGenerator.Instance || !LevelGenerator.Instance.Generated) return;
             try { marker.Add(); }
-             catch (Exception e) { Plugin.Log.LogWarning("Express Train to Hell: couldn't put the booth on the map: " + e.Message); }
+            catch (Exception e) { Plugin.Log.LogWarning("Express Train to Hell: couldn't put the booth on the map: " + e.Message); }
         }
 
         /// A sprite of the booth for the in-game map: a wide rounded shape with a
