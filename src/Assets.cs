@@ -38,12 +38,11 @@ namespace ExpressTrainToHell
             Vector3[] v = new Vector3[verts], n = new Vector3[verts];
             Vector2[] uv = new Vector2[verts];
             int[] t = new int[tris];
-            Mesh m;
             for (int i = 0; i < verts; i++, o += 12) v[i] = new Vector3(F(raw, o), F(raw, o + 4), F(raw, o + 8));
             for (int i = 0; i < verts; i++, o += 12) n[i] = new Vector3(F(raw, o), F(raw, o + 4), F(raw, o + 8));
             for (int i = 0; i < verts; i++, o += 8) uv[i] = new Vector2(F(raw, o), F(raw, o + 4));
             for (int i = 0; i < tris; i++, o += 4) t[i] = BitConverter.ToInt32(raw, o);
-            m = new Mesh { name = name };
+            Mesh m = new Mesh { name = name };
             // The default 16-bit index buffer addresses only 65535 vertices, and the format must
             // be switched before triangles are assigned or larger indices are rejected.
             if (verts > 65535) m.indexFormat = UnityEngine.Rendering.IndexFormat.UInt32;
